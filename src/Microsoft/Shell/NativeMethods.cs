@@ -7,6 +7,13 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Microsoft.Shell
 {
+    /// <summary>
+    /// Window message ids taken by MessageHandler. No message is named here yet.
+    /// </summary>
+    internal enum WM
+    {
+    }
+
     [SuppressUnmanagedCodeSecurity]
     [SuppressMessage("Microsoft.Design", "CA1060:MovePInvokesToNativeMethodsClass", Justification = "This is the correct class name.")]
     internal static class NativeMethods
