@@ -319,6 +319,7 @@ namespace VallaDex
 
                 _trayIcon.ContextMenu = new ContextMenu();
                 _trayIcon.ContextMenu.MenuItems.Add("Info", Info_Clicked);                
+                _trayIcon.ContextMenu.MenuItems.Add("Exit", Exit_Clicked);
                 this._trayIcon.DoubleClick += new EventHandler(ni_DoubleClick);
             }
             catch (Exception exc)
