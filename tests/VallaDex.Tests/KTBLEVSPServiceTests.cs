@@ -68,6 +68,14 @@ namespace VallaDex.Tests
             return bridge;
         }
 
+        private KTBLEVSPService StartConnectedBridge(out BluetoothLEDevice scanner, out string port)
+        {
+            scanner = AddScanner("KDC Scanner 1", true, UART_SERVICE);
+            KTBLEVSPService bridge = StartBridge("KDC Scanner 1", out port);
+            WaitConnected(bridge, scanner);
+            return bridge;
+        }
+
         private static bool WaitFor(Func<bool> condition, int timeoutMilliseconds = 15000)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -111,10 +119,9 @@ namespace VallaDex.Tests
         [Fact]
         public void BridgeCarriesBytesBothWaysUntilClosed()
         {
-            BluetoothLEDevice scanner = AddScanner("KDC Scanner 1", true, UART_SERVICE);
+            BluetoothLEDevice scanner;
             string port;
-            KTBLEVSPService bridge = StartBridge("KDC Scanner 1", out port);
-            WaitConnected(bridge, scanner);
+            KTBLEVSPService bridge = StartConnectedBridge(out scanner, out port);
 
             _notify.Notify(Bytes("0123"));
             _notify.Notify(Bytes("4567\r"));
@@ -156,10 +163,9 @@ namespace VallaDex.Tests
         [Fact]
         public void BridgeReconnectsWhenTheScannerComesBackInRange()
         {
-            BluetoothLEDevice scanner = AddScanner("KDC Scanner 1", true, UART_SERVICE);
+            BluetoothLEDevice scanner;
             string port;
-            KTBLEVSPService bridge = StartBridge("KDC Scanner 1", out port);
-            WaitConnected(bridge, scanner);
+            KTBLEVSPService bridge = StartConnectedBridge(out scanner, out port);
 
             scanner.TakeOutOfRange();
             Assert.True(WaitFor(() => bridge.BLEConnectionStatus == BluetoothConnectionStatus.Disconnected));
@@ -173,10 +179,9 @@ namespace VallaDex.Tests
         [Fact]
         public void NotificationsOverFourKilobytesArriveWholeAndInOrder()
         {
-            BluetoothLEDevice scanner = AddScanner("KDC Scanner 1", true, UART_SERVICE);
+            BluetoothLEDevice scanner;
             string port;
-            KTBLEVSPService bridge = StartBridge("KDC Scanner 1", out port);
-            WaitConnected(bridge, scanner);
+            KTBLEVSPService bridge = StartConnectedBridge(out scanner, out port);
 
             string data = string.Concat(Enumerable.Range(0, 1800).Select(i => (i % 100000).ToString("D5")));
             _notify.Notify(Bytes(data.Substring(0, 5000)));
