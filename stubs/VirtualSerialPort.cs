@@ -122,7 +122,7 @@ namespace VallaDex
         {
             lock (VirtualPort.PortLock)
             {
-                return VirtualPort.Ports.Select(p => DEVICE_PATH_PREFIX + p.Name.ToLower()).ToList();
+                return VirtualPort.Ports.Select(DevicePath).ToList();
             }
         }
 
@@ -134,7 +134,7 @@ namespace VallaDex
         {
             lock (VirtualPort.PortLock)
             {
-                VirtualPort.Port port = VirtualPort.Ports.FirstOrDefault(p => DEVICE_PATH_PREFIX + p.Name.ToLower() == devicePath);
+                VirtualPort.Port port = VirtualPort.Ports.FirstOrDefault(p => DevicePath(p) == devicePath);
                 if (port == null)
                 {
                     return new SafeFileHandle(new IntPtr(-1), false);
@@ -209,6 +209,11 @@ namespace VallaDex
             {
                 return handle != null && _openHandles.Remove(handle.DangerousGetHandle());
             }
+        }
+
+        private static string DevicePath(VirtualPort.Port port)
+        {
+            return DEVICE_PATH_PREFIX + port.Name.ToLower();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text;
-using VallaDex;
 using Xunit;
 
 namespace VallaDex.Tests
