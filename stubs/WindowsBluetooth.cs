@@ -2,7 +2,8 @@
 // profile, Windows.Devices.Enumeration, Windows.Storage.Streams, Windows.Foundation), which net48
 // gets only from a package not served here and which needs Windows' Bluetooth stack and a
 // scanner. It keeps a static set of scanners in range; the members marked "scanner's side" let
-// a caller play the scanner. Async calls return Task<T>, which the project's awaits accept.
+// a caller play the scanner. Async calls return Task<T>, which the project's awaits accept; the
+// device search completes on the thread pool, as the real one does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,8 +104,7 @@ namespace Windows.Devices.Enumeration
         /// </summary>
         public static Task<IReadOnlyList<DeviceInformation>> FindAllAsync(string aqsFilter)
         {
-            IReadOnlyList<DeviceInformation> devices = Windows.Devices.Bluetooth.BluetoothLEDevice.InRange().Select(d => d.DeviceInformation).ToList();
-            return Task.FromResult(devices);
+            return Task.Run(() => (IReadOnlyList<DeviceInformation>)Windows.Devices.Bluetooth.BluetoothLEDevice.InRange().Select(d => d.DeviceInformation).ToList());
         }
     }
 }
@@ -254,6 +254,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         Success = 0,
         Unreachable = 1,
+        ProtocolError = 2,
     }
 
     public enum GattWriteOption
@@ -263,7 +264,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattSession
     {
-        public ushort MaxPduSize { get; private set; }
+        /// <summary>
+        /// The default ATT MTU; a write without response carries at most 3 bytes less.
+        /// </summary>
+        public ushort MaxPduSize { get; private set; } = 23;
 
 #pragma warning disable 67 // the stand-in's link never changes its payload size
         public event TypedEventHandler<GattSession, object> MaxPduSizeChanged;
@@ -297,6 +301,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             Uuid = uuid;
             Characteristics = characteristics.ToList();
             Session = new GattSession();
+            foreach (GattCharacteristic characteristic in characteristics)
+            {
+                characteristic.Session = Session;
+            }
         }
 
         public Guid Uuid { get; private set; }
@@ -322,6 +330,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         private bool _notifying = false;
 
         internal Windows.Devices.Bluetooth.BluetoothLEDevice Device;
+        internal GattSession Session;
 
         /// <summary>
         /// Scanner's side: a characteristic of a scanner's service.
@@ -344,7 +353,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         }
 
         /// <summary>
-        /// Hands the bytes to the scanner while connected.
+        /// Hands the bytes to the scanner while connected; a write without response longer than the
+        /// session's payload fails.
         /// </summary>
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value, GattWriteOption writeOption)
         {
@@ -353,6 +363,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 if (!IsConnected())
                 {
                     return Task.FromResult(GattCommunicationStatus.Unreachable);
+                }
+                if (writeOption == GattWriteOption.WriteWithoutResponse && value.Length > Session.MaxPduSize - 3)
+                {
+                    return Task.FromResult(GattCommunicationStatus.ProtocolError);
                 }
                 _written.AddRange(((ByteBuffer)value).Bytes);
                 return Task.FromResult(GattCommunicationStatus.Success);

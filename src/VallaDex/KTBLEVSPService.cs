@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
@@ -95,8 +96,8 @@ namespace VallaDex
         }
 
         /// <summary>
-        /// The disposing flag is set first so the bridge loop stops retrying. The thread is then
-        /// stopped and the link torn down, and the port handle is closed last because the thread
+        /// The disposing flag is set first so the bridge loop stops retrying. The loop is then
+        /// waited for and the link torn down, and the port handle is closed last because the loop
         /// reads and writes through it.
         /// </summary>
         public void CloseBLE()
@@ -176,10 +177,11 @@ namespace VallaDex
 
         /// <summary>
         /// Only the first "COM" in an entry counts. For an entry ending in "com7", the tail from
-        /// there is "COM7".
+        /// there is "COM7". Returns whether the bridge thread was started.
         /// </summary>
         public bool GetDeviceHandle()
         {
+            bool started = false;
             try
             {
                 List<string> devicePortList=Native.GetKTPortList();
@@ -200,13 +202,14 @@ namespace VallaDex
 
                                     Thread.Sleep(500);
                                     // The bridge thread starts only if this 64-byte zero-filled
-                                    // write succeeds. Otherwise nothing starts and no error is
-                                    // reported.
+                                    // write succeeds. Otherwise nothing starts and false is
+                                    // returned.
                                     if (Native.KTWritePort(_fileHandle, readData, readData.Length))
                                     {
                                         Thread.Sleep(100);
 
                                         StartBLEOnConnectThread();
+                                        started = true;
                                     }
                                 }
                             }
@@ -218,14 +221,16 @@ namespace VallaDex
             catch (Exception)
             { }
 
-            return true;
+            return started;
         }
 
         private void StartBLEOnConnectThread()
         {
             try
             {
-                _bleOnConnectThread = new Thread(OnBLEConnect);              
+                // The loop resumes on pool threads after its first await; this thread waits for
+                // it, so joining the thread waits for the loop.
+                _bleOnConnectThread = new Thread(() => OnBLEConnect().Wait());              
                 _bleOnConnectThread.Start();
             }
             catch (Exception)
@@ -233,7 +238,8 @@ namespace VallaDex
         }
 
         /// <summary>
-        /// Clearing the field lets a later StartBLEOnConnectThread create a fresh thread.
+        /// Waits until the loop has seen the disposing flag and ended. Clearing the field lets a
+        /// later StartBLEOnConnectThread create a fresh thread.
         /// </summary>
         private void StopBLEOnConnectThread()
         {
@@ -241,7 +247,7 @@ namespace VallaDex
             {
                 if (_bleOnConnectThread != null)
                 {
-                    _bleOnConnectThread.Abort();
+                    _bleOnConnectThread.Join();
                     _bleOnConnectThread = null;
                 }
             }
@@ -252,7 +258,7 @@ namespace VallaDex
         /// This is the bridge loop. Each outer pass drops any old link, connects again, pumps data
         /// while connected, and then waits 2 s before the next try.
         /// </summary>
-        private async void OnBLEConnect()
+        private async Task OnBLEConnect()
         {
             byte[] readData = new byte[4096];
             byte[] writeData = new byte[4096];
@@ -377,11 +383,10 @@ namespace VallaDex
 
                                             if (Native.KTGetWriteStatus(_fileHandle, out writeStatus))
                                             {
-                                                // A chunk is sent only when the reported status
-                                                // covers the whole remaining length, not just the
-                                                // chunk. Chunks are at most 4096 bytes, so 10000
+                                                // A chunk is sent when the reported status covers
+                                                // it. Chunks are at most 4096 bytes, so 10000
                                                 // bytes go out as 4096, 4096 and 1808.
-                                                if (writeStatus >= remainLength)
+                                                if (writeStatus >= Math.Min(remainLength, 4096))
                                                 {
                                                     if (remainLength > 4096)
                                                     {
@@ -432,16 +437,20 @@ namespace VallaDex
                             // then reconnects.
                             if (_txGattCharacteristic != null)
                             {
-                                // readData is replaced by whatever the port returns. The whole
-                                // read goes out in one write without response.
+                                // readData is replaced by whatever the port returns. The read
+                                // goes out in writes without response of at most the payload
+                                // size, and the rest of it is dropped when one fails.
                                 Native.KTReadPort(_fileHandle, out readData);
-                                if ((readData != null) && (readData.Length > 0))
+                                for (int offset = 0; (readData != null) && (offset < readData.Length); offset += _maxPduSize)
                                 {
                                     DataWriter dataWriter = new DataWriter();
-                                    dataWriter.WriteBytes(readData);
+                                    dataWriter.WriteBytes(readData.Skip(offset).Take(_maxPduSize).ToArray());
                                     IBuffer buffer = dataWriter.DetachBuffer();
 
-                                    await _txGattCharacteristic.WriteValueAsync(buffer, GattWriteOption.WriteWithoutResponse);
+                                    if (await _txGattCharacteristic.WriteValueAsync(buffer, GattWriteOption.WriteWithoutResponse) != GattCommunicationStatus.Success)
+                                    {
+                                        break;
+                                    }
                                 }
                             }
                             else
@@ -565,7 +574,7 @@ namespace VallaDex
         /// Every step is null-guarded, so this can run when nothing is connected. Handlers are
         /// removed before objects are disposed so events do not reach torn-down state.
         /// </summary>
-        private async void DisconnectBLE()
+        private void DisconnectBLE()
         {
             #region When condition is not fit for connecting BLE, source the handle of BLE Task is will be closed.
             _bleConnectionStatus = BluetoothConnectionStatus.Disconnected;
@@ -636,7 +645,8 @@ namespace VallaDex
         {
             if(sender != null)
             {
-                _maxPduSize = sender.MaxPduSize;
+                // MaxPduSize is the ATT MTU; a write carries 3 bytes less.
+                _maxPduSize = (ushort)(sender.MaxPduSize - 3);
             }
         }
 

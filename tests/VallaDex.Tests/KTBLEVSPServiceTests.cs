@@ -129,12 +129,18 @@ namespace VallaDex.Tests
             VirtualPort.ApplicationWrite(port, Bytes("ACK"));
             Assert.Equal("ACK", Collect(_write.TakeWritten, 3));
 
+            // Longer than the 20-byte payload of a write without response.
+            string line = "CONFIG:BEEP=ON;VOLUME=HIGH;TRIGGER=AUTO;SUFFIX=CR\r";
+            VirtualPort.ApplicationWrite(port, Bytes(line));
+            Assert.Equal(line, Collect(_write.TakeWritten, line.Length));
+
             bridge.CloseBLE();
             _notify.Notify(Bytes("late"));
             VirtualPort.ApplicationWrite(port, Bytes("late"));
             Thread.Sleep(300);
             Assert.Empty(VirtualPort.ApplicationRead(port));
             Assert.Empty(_write.TakeWritten());
+            Assert.Equal(BluetoothConnectionStatus.Disconnected, bridge.BLEConnectionStatus);
         }
 
         [Fact]
@@ -160,6 +166,16 @@ namespace VallaDex.Tests
         }
 
         [Fact]
+        public void GetDeviceHandleFailsWhenNoPortHasTheName()
+        {
+            AddScanner("KDC Scanner 1", true, UART_SERVICE);
+            KTBLEVSPService bridge = new KTBLEVSPService("COM999", "KDC Scanner 1");
+            _bridges.Add(bridge);
+
+            Assert.False(bridge.GetDeviceHandle());
+        }
+
+        [Fact]
         public void BridgeReconnectsWhenTheScannerComesBackInRange()
         {
             BluetoothLEDevice scanner;
@@ -182,7 +198,8 @@ namespace VallaDex.Tests
             string port;
             KTBLEVSPService bridge = StartConnectedBridge(out scanner, out port);
 
-            string data = string.Concat(Enumerable.Range(0, 1800).Select(i => (i % 100000).ToString("D5")));
+            // The last notification alone is larger than the port's 64 KiB buffer.
+            string data = string.Concat(Enumerable.Range(0, 15000).Select(i => (i % 100000).ToString("D5")));
             _notify.Notify(Bytes(data.Substring(0, 5000)));
             _notify.Notify(Bytes(data.Substring(5000, 20)));
             _notify.Notify(Bytes(data.Substring(5020)));
