@@ -35,7 +35,6 @@ namespace VallaDex
                     // example, 500 ms prints as ":5" and 0 ms as ":".
                     Trace.WriteLine(string.Format(@"{0}: {1}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:FFF"), message));
                     Trace.Flush();
-                    Trace.Close();
                 }
             }
             catch { }

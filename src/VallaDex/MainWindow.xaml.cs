@@ -165,8 +165,8 @@ namespace VallaDex
         }
 
         /// <summary>
-        /// Switches the trace file only when the date changes. The old listener is removed by name
-        /// before the new one is added, so only one file is written at a time.
+        /// Switches the trace file only when the date changes. The old listener is closed and
+        /// removed by name before the new one is added, so only one file is open at a time.
         /// </summary>
         private void SetEventLogFileName()
         {
@@ -180,6 +180,10 @@ namespace VallaDex
                     string fileName = _logDirectory + "VallaDex" + _currentDate + ".log";
 
                     System.IO.Directory.CreateDirectory(_logDirectory);
+                    if (Trace.Listeners[_logListener] != null)
+                    {
+                        Trace.Listeners[_logListener].Close();
+                    }
                     Trace.Listeners.Remove(_logListener);
                     _logListener = "VallaDexListener" + _currentDate;
                     Trace.Listeners.Add(new TextWriterTraceListener(fileName, _logListener));

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -36,6 +37,25 @@ namespace VallaDex.Tests
             }
 
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d:\d*: \[ERR\] port lost\r?\n$", listener.Text.ToString());
+        }
+
+        [Fact]
+        public void EveryEntryReachesAWriterListener()
+        {
+            StringWriter writer = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(writer);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Logger.Info("first");
+                Logger.Data("second");
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            Assert.Matches(@"\[INF\] first\r?\n.*\[DAT\] second\r?\n$", writer.ToString());
         }
     }
 }
