@@ -714,14 +714,14 @@ namespace VallaDex
                         _kdcBLEDeviceInfoList[j].Paired = true;
                         if (string.IsNullOrEmpty(_kdcBLEDeviceInfoList[j].ComPort) == false)
                         {
-                            // Each listed port name is uppercased and checked for containing the
-                            // stored port name.
+                            // Each listed port name is uppercased, and its tail from the first
+                            // "COM" is compared with the stored port name.
                             List<string> list = Native.GetKTPortList();
                             if (list != null && list.Count > 0)
                             {
                                 for (int k = 0; k < list.Count; k++)
                                 {
-                                    if (list[k].ToUpper().Contains(_kdcBLEDeviceInfoList[j].ComPort) == true)
+                                    if (list[k].ToUpper().Contains("COM") && list[k].ToUpper().Substring(list[k].ToUpper().IndexOf("COM")) == _kdcBLEDeviceInfoList[j].ComPort)
                                     {
                                         foundComPort = true;
                                         break;
@@ -732,6 +732,12 @@ namespace VallaDex
                         if (foundComPort == false)
                         {
                             string comPort = string.Empty;
+
+                            // The bridge of the vanished port is closed before it is replaced.
+                            if (_kdcBLEDeviceInfoList[j].ktBLEVSPService != null)
+                            {
+                                _kdcBLEDeviceInfoList[j].ktBLEVSPService.CloseBLE();
+                            }
 
                             // The port is cleared before creation, so if creation fails the entry
                             // keeps an empty port. The next pass then sees no port and tries
@@ -753,7 +759,8 @@ namespace VallaDex
                             change = true;
                         }
                     }
-                    else
+                    // A device without a name matches no entry, so it gets no port.
+                    else if (!String.IsNullOrEmpty(bLEDeviceInfoList[i].Name))
                     {
                         string comPort = string.Empty;
 
@@ -817,7 +824,7 @@ namespace VallaDex
                             for (j = 0; j < _kdcBLEDeviceInfoList.Count; j++)
                             {
                                 existsDevice = false;
-                                if (comPortList[i].ToUpper().Contains(_kdcBLEDeviceInfoList[j].ComPort) == true)
+                                if (comPortList[i].ToUpper().Contains("COM") && comPortList[i].ToUpper().Substring(comPortList[i].ToUpper().IndexOf("COM")) == _kdcBLEDeviceInfoList[j].ComPort)
                                 {
                                     existsDevice = true;
                                     break;
@@ -827,7 +834,7 @@ namespace VallaDex
                             {
                                 if (comPortList[i].ToUpper().Contains("COM"))
                                 {
-                                    RemoveDevice(comPortList[i].ToUpper().Substring(comPortList[i].IndexOf("com")));
+                                    RemoveDevice(comPortList[i].ToUpper().Substring(comPortList[i].ToUpper().IndexOf("COM")));
                                 }
                             }
                         }
@@ -887,7 +894,10 @@ namespace VallaDex
                     _trayIconStatus = false;
                 }
             }
-            catch (Exception) { }
+            catch (Exception exc)
+            {
+                Logger.Error("GetAndProcessList: " + exc.Message);
+            }
 
             // Cleared after the catch as well, so an exception in a pass does not stop later
             // ticks.
