@@ -97,9 +97,10 @@ namespace VallaDex
                 return false;
             }
 
-            //-- Set hardware ID for device
+            //-- Set hardware ID for device. It is a multi-string: the ID and two nulls (marshalling
+            //-- adds the last one), sized in ANSI bytes.
             if (!SetupDiSetDeviceRegistryProperty(handle,
-                ref devInfo, SPDRP_HARDWAREID, hwid, hwid.Length))
+                ref devInfo, SPDRP_HARDWAREID, hwid + "\0", hwid.Length + 2))
             {
                 resultCode = (uint)Marshal.GetLastWin32Error();
                 SetupDiDestroyDeviceInfoList(handle);
@@ -126,11 +127,17 @@ namespace VallaDex
                     // Removes the node registered above, so a failed driver install leaves no
                     // driverless device behind.
                     SetupDiCallClassInstaller(DIF_REMOVE, handle, ref devInfo);
+                    SetupDiDestroyDeviceInfoList(handle);
                     return false;
                 }
             }
-            catch (AccessViolationException ae) { }
+            catch (AccessViolationException)
+            {
+                SetupDiDestroyDeviceInfoList(handle);
+                return false;
+            }
 
+            SetupDiDestroyDeviceInfoList(handle);
             return true;
         }
         // Store device information
