@@ -168,11 +168,7 @@ namespace VallaDex.Tests
         [Fact]
         public void GetDeviceHandleFailsWhenNoPortHasTheName()
         {
-            AddScanner("KDC Scanner 1", true, UART_SERVICE);
-            KTBLEVSPService bridge = new KTBLEVSPService("COM999", "KDC Scanner 1");
-            _bridges.Add(bridge);
-
-            Assert.False(bridge.GetDeviceHandle());
+            Assert.False(new KTBLEVSPService("COM999", "KDC Scanner 1").GetDeviceHandle());
         }
 
         [Fact]
