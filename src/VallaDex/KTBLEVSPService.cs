@@ -32,7 +32,7 @@ namespace VallaDex
         /// This matches the default BLE ATT payload (an MTU of 23 minus a 3-byte header).
         /// DisconnectBLE restores it, and the session's MaxPduSizeChanged event updates it.
         /// </summary>
-        private const int BLE_DEFAULT_MTU_SIZE = 20;
+        private const int BLE_DEFAULT_PAYLOAD_SIZE = 20;
 
         // VSP Library
         private SafeFileHandle _fileHandle = null;
@@ -74,7 +74,7 @@ namespace VallaDex
 
         private string _comPort = string.Empty;
         private string _devicePath = string.Empty;
-        private ushort _maxPduSize = BLE_DEFAULT_MTU_SIZE;
+        private ushort _maxPayloadSize = BLE_DEFAULT_PAYLOAD_SIZE;
         private string _deviceName = string.Empty;
 
 
@@ -198,13 +198,13 @@ namespace VallaDex
                                 _fileHandle = Native.GetKTPortHandle(_devicePath);
                                 if ((_fileHandle != null)&&(!_fileHandle.IsInvalid))
                                 {
-                                    byte[] readData = new byte[64];
+                                    byte[] writeData = new byte[64];
 
                                     Thread.Sleep(500);
                                     // The bridge thread starts only if this 64-byte zero-filled
                                     // write succeeds. Otherwise nothing starts and false is
                                     // returned.
-                                    if (Native.KTWritePort(_fileHandle, readData, readData.Length))
+                                    if (Native.KTWritePort(_fileHandle, writeData, writeData.Length))
                                     {
                                         Thread.Sleep(100);
 
@@ -273,7 +273,7 @@ namespace VallaDex
 
             try
             {
-                while (true && _isBLEDisposing == false)
+                while (_isBLEDisposing == false)
                 {
                     try
                     {                      
@@ -441,10 +441,10 @@ namespace VallaDex
                                 // goes out in writes without response of at most the payload
                                 // size, and the rest of it is dropped when one fails.
                                 Native.KTReadPort(_fileHandle, out readData);
-                                for (int offset = 0; (readData != null) && (offset < readData.Length); offset += _maxPduSize)
+                                for (int offset = 0; (readData != null) && (offset < readData.Length); offset += _maxPayloadSize)
                                 {
                                     DataWriter dataWriter = new DataWriter();
-                                    dataWriter.WriteBytes(readData.Skip(offset).Take(_maxPduSize).ToArray());
+                                    dataWriter.WriteBytes(readData.Skip(offset).Take(_maxPayloadSize).ToArray());
                                     IBuffer buffer = dataWriter.DetachBuffer();
 
                                     if (await _txGattCharacteristic.WriteValueAsync(buffer, GattWriteOption.WriteWithoutResponse) != GattCommunicationStatus.Success)
@@ -507,22 +507,22 @@ namespace VallaDex
 
                     if (_bleDevice != null)
                     {                        
-                        GattDeviceServicesResult kTBLEVSPServiceResult = null;                    
+                        GattDeviceServicesResult gattServicesResult = null;                    
 
                         _rxCharFound = false;
                         _txCharFound = false;
 
-                        _maxPduSize = BLE_DEFAULT_MTU_SIZE;
+                        _maxPayloadSize = BLE_DEFAULT_PAYLOAD_SIZE;
 
                         // This handler is subscribed before service discovery so status changes
                         // during discovery are tracked. DisconnectBLE removes it.
                         _bleDevice.ConnectionStatusChanged += LeDevice_ConnectionStatusChanged;
-                        kTBLEVSPServiceResult = await _bleDevice.GetGattServicesAsync();
+                        gattServicesResult = await _bleDevice.GetGattServicesAsync();
 
                         GattCharacteristicsResult characteristicsResult = null;
-                        if (kTBLEVSPServiceResult != null)
+                        if (gattServicesResult != null)
                         {
-                            foreach (GattDeviceService service in kTBLEVSPServiceResult.Services)
+                            foreach (GattDeviceService service in gattServicesResult.Services)
                             {
                                 if (service.Uuid == NORDIC_UART_SERVICE_GUID)
                                 {
@@ -559,7 +559,7 @@ namespace VallaDex
                             }
                         }
 
-                        bisComplete = (_rxCharFound && _txCharFound) ? true : false;                                               
+                        bisComplete = _rxCharFound && _txCharFound;                                               
                     }                      
                 }
             }
@@ -622,7 +622,7 @@ namespace VallaDex
             _rxCharFound = false;
             _txCharFound = false;
             // Each connection starts again from the default payload size.
-            _maxPduSize = BLE_DEFAULT_MTU_SIZE;
+            _maxPayloadSize = BLE_DEFAULT_PAYLOAD_SIZE;
             #endregion
         }
 
@@ -646,7 +646,7 @@ namespace VallaDex
             if(sender != null)
             {
                 // MaxPduSize is the ATT MTU; a write carries 3 bytes less.
-                _maxPduSize = (ushort)(sender.MaxPduSize - 3);
+                _maxPayloadSize = (ushort)(sender.MaxPduSize - 3);
             }
         }
 
