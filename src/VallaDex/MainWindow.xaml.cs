@@ -95,9 +95,9 @@ namespace VallaDex
 
                 if (_kdcBLEDeviceInfoList != null && _kdcBLEDeviceInfoList.Count > 0)
                 {
-                    // The step "i--, i++" leaves i at 0, so each pass handles and removes the
-                    // first entry until the list is empty.
-                    for (int i = 0; i < _kdcBLEDeviceInfoList.Count; i--, i++)
+                    // i stays at 0, so each pass handles and removes the first entry until the
+                    // list is empty.
+                    for (int i = 0; i < _kdcBLEDeviceInfoList.Count; )
                     {
                         if (_kdcBLEDeviceInfoList[i].ktBLEVSPService != null)
                         {
@@ -586,7 +586,6 @@ namespace VallaDex
                         }
                         Array.Sort(currPortsInt);
 
-                        loop = 0;
                         while (loop < beforeLen)
                         {
                             if (currPortsInt[loop] != portsInt[loop])
@@ -599,7 +598,7 @@ namespace VallaDex
                         // [3,5] and after [3,4,5] differ at index 1, giving COM4. If the new port
                         // is the highest, as in [3,5] and [3,5,7], no index differs, so the loop
                         // ends at 2 and gives COM7.
-                        comPort = "COM" + (currPortsInt[loop]).ToString();
+                        comPort = "COM" + currPortsInt[loop].ToString();
                         Logger.Info(comPort + " created");                        
                     }
                 }
@@ -617,7 +616,7 @@ namespace VallaDex
             {
                 string[] currPorts = null;
                 int remove_sleep_time = 0;
-                bool removed = false;
+                bool stillListed = false;
 
                 VirtualPort vp = new VirtualPort();
 
@@ -629,7 +628,7 @@ namespace VallaDex
 
                 do
                 {
-                    removed = false;
+                    stillListed = false;
                     currPorts = VirtualPort.GetPorts();
                     if (currPorts != null && currPorts.Length > 0)
                     {
@@ -637,14 +636,13 @@ namespace VallaDex
                         {
                             if (currPorts[i] == comPort)
                             {
-                                // Here "removed" means the port is still present.
-                                removed = true;
+                                stillListed = true;
                                 break;
                             }
                         }
                     }
 
-                    if (removed == false)
+                    if (stillListed == false)
                     {
                         bSuccess = true;
                         break;
@@ -665,13 +663,11 @@ namespace VallaDex
         {
             try
             {
-                List<Windows.Devices.Bluetooth.BluetoothLEDevice> bLEDeviceInfoList = null;
-
-                bLEDeviceInfoList = await KTBLEVSPService.GetPairedBLEDevices();
+                List<Windows.Devices.Bluetooth.BluetoothLEDevice> pairedBLEDevices = await KTBLEVSPService.GetPairedBLEDevices();
 
                 // When no list is returned, the tray shows disconnected and the tracked entries
                 // are left as they are.
-                if (bLEDeviceInfoList == null)
+                if (pairedBLEDevices == null)
                 {
                     if (_trayIconStatus == true)
                     {
@@ -696,14 +692,14 @@ namespace VallaDex
                     _kdcBLEDeviceInfoList[i].Paired = false;
                 }
 
-                for (i = 0; i < bLEDeviceInfoList.Count; i++)
+                for (i = 0; i < pairedBLEDevices.Count; i++)
                 {
                     foundDevice = false;
                     foundComPort = false;
 
                     for (j = 0; j < _kdcBLEDeviceInfoList.Count; j++)
                     {
-                        if (!String.IsNullOrEmpty(bLEDeviceInfoList[i].Name) && bLEDeviceInfoList[i].Name == _kdcBLEDeviceInfoList[j].DeviceName)
+                        if (!String.IsNullOrEmpty(pairedBLEDevices[i].Name) && pairedBLEDevices[i].Name == _kdcBLEDeviceInfoList[j].DeviceName)
                         {
                             foundDevice = true;
                             break;                          
@@ -760,7 +756,7 @@ namespace VallaDex
                         }
                     }
                     // A device without a name matches no entry, so it gets no port.
-                    else if (!String.IsNullOrEmpty(bLEDeviceInfoList[i].Name))
+                    else if (!String.IsNullOrEmpty(pairedBLEDevices[i].Name))
                     {
                         string comPort = string.Empty;
 
@@ -769,10 +765,10 @@ namespace VallaDex
                         {
                             _kdcBLEDeviceInfoList.Add(new KDCBLEDeviceInfo()
                             {
-                                DeviceName = bLEDeviceInfoList[i].Name,
+                                DeviceName = pairedBLEDevices[i].Name,
                                 ComPort = comPort,
                                 Paired = true,
-                                ktBLEVSPService = new KTBLEVSPService(comPort, bLEDeviceInfoList[i].Name)
+                                ktBLEVSPService = new KTBLEVSPService(comPort, pairedBLEDevices[i].Name)
                             });
 
                             if (_kdcBLEDeviceInfoList.Last().ktBLEVSPService.GetDeviceHandle() == false)
@@ -909,11 +905,11 @@ namespace VallaDex
             string curPath = System.IO.Directory.GetCurrentDirectory();
             // The INF file and the hardware ID are both resolved against the current working
             // directory.
-            string s = curPath + "\\TortaTroVsp.inf";
+            string infPath = curPath + "\\TortaTroVsp.inf";
             string hardwareID = "UMDF\\TortaTroVsp";
 
             resultCode = 0;
-            return DeviceManagementAdd.InstallDriver(s, hardwareID, out resultCode);
+            return DeviceManagementAdd.InstallDriver(infPath, hardwareID, out resultCode);
         }
 
         private static bool RemoveDevice(string comPort)
