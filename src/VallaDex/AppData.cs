@@ -38,8 +38,6 @@ namespace VallaDex
 		{
 			try
 			{
-				var targetPath = string.Empty;
-
 				if (string.IsNullOrEmpty(AppDataFilePath))
 				{
 					AppDataFilePath = System.AppDomain.CurrentDomain.BaseDirectory + "\\VallaDex.config";

@@ -118,10 +118,10 @@ namespace VallaDex
             //-- Update driver and exit
             try
             {
-                bool rRebootReq = false;
+                bool rebootRequired = false;
                 // Installs the INF's driver on every present device whose hardware ID matches
                 // hwid, including the node just registered.
-                if (!UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, hwid, inf, 0x0, rRebootReq))
+                if (!UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, hwid, inf, 0x0, rebootRequired))
                 {
                     resultCode = (uint)Marshal.GetLastWin32Error();
                     // Removes the node registered above, so a failed driver install leaves no
